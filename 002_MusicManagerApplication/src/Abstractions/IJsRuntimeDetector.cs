@@ -1,0 +1,16 @@
+using MusicManager.Application.Models;
+
+namespace MusicManager.Application.Abstractions;
+
+/// <summary>
+/// Finds a JavaScript runtime, trying the explicit path first when one is given.
+/// </summary>
+public interface IJsRuntimeDetector
+{
+    /// <summary>
+    /// A null explicit path means the runtime is looked for without a caller-supplied location.
+    /// </summary>
+    Task<JsRuntimeDetectionResult> DetectJsRuntimeAsync(
+        string explicitPath = null,
+        CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,12 @@
+namespace MusicManager.Desktop.Views;
+
+public partial class TrackEditorView : System.Windows.Controls.UserControl
+{
+    /// <summary>
+    /// Code-behind holds no logic; behaviour comes from the bound view model.
+    /// </summary>
+    public TrackEditorView()
+    {
+        InitializeComponent();
+    }
+}
