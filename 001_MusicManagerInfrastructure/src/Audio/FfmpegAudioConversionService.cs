@@ -119,7 +119,7 @@ public sealed class FfmpegAudioConversionService : IAudioConversionService
             if (request.AvoidUnnecessaryReEncoding && (isMp3 || isMpeg))
             {
                 // Only do copy optimization if the source bitrate quality satisfies or is higher than target.
-                if (request.TargetBitrate == AudioBitrate.None || (sourceBitrate != null && sourceBitrate.Value >= (int)request.TargetBitrate))
+                if (request.TargetBitrate == AudioBitrate.VbrV0 || (sourceBitrate != null && sourceBitrate.Value >= (int)request.TargetBitrate))
                 {
                     isCopyOptimized = true;
                 }
@@ -135,7 +135,7 @@ public sealed class FfmpegAudioConversionService : IAudioConversionService
         // Without a target bitrate, LAME's highest-quality VBR setting is used; with one, constant
         // bitrate, e.g. 192 gives "-b:a 192k".
         var codecArgs = wasReEncoded
-            ? request.TargetBitrate == AudioBitrate.None
+            ? request.TargetBitrate == AudioBitrate.VbrV0
                 ? "-codec:a libmp3lame -q:a 0"
                 : $"-codec:a libmp3lame -b:a {(int)request.TargetBitrate}k"
             : "-codec:a copy";
@@ -324,7 +324,7 @@ public sealed class FfmpegAudioConversionService : IAudioConversionService
         }
 
         var finalDuration = totalDuration;
-        // The requested bitrate is only a fallback: it is 0 for None and is replaced by the real
+        // The requested bitrate is only a fallback: it is 0 for VbrV0 and is replaced by the real
         // value TagLib reads when above zero.
         var finalBitrate = (int)request.TargetBitrate;
 

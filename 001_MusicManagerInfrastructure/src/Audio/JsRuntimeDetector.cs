@@ -19,6 +19,12 @@ public sealed class JsRuntimeDetector : IJsRuntimeDetector
     }
 
     /// <inheritdoc />
+    public string BundledRuntimeDirectory => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "MusicManager",
+        "js-runtime");
+
+    /// <inheritdoc />
     public async Task<JsRuntimeDetectionResult> DetectJsRuntimeAsync(string? explicitPath = null, CancellationToken cancellationToken = default)
     {
         // 1. Expliziter Pfad aus App-Einstellung

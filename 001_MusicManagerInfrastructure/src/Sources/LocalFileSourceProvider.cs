@@ -136,7 +136,7 @@ public sealed class LocalFileSourceProvider : ISourceProvider
             // Extract technical info
             AudioTechnicalInfo? technicalInfo = new AudioTechnicalInfo(
                 Codec: properties?.Description,
-                BitrateKbitPerSecond: (properties?.AudioBitrate ?? 0) > 0 ? properties!.AudioBitrate : null,
+                BitrateKbps: (properties?.AudioBitrate ?? 0) > 0 ? properties!.AudioBitrate : null,
                 SampleRateHz: (properties?.AudioSampleRate ?? 0) > 0 ? properties!.AudioSampleRate : null,
                 Channels: (properties?.AudioChannels ?? 0) > 0 ? properties!.AudioChannels : null,
                 ContainerFormat: containerFormat,
@@ -206,9 +206,8 @@ public sealed class LocalFileSourceProvider : ISourceProvider
             progress?.Report(100.0);
 
             var resolvedSource = new ResolvedAudioSource(
-                PrimaryInputUri: source,
-                Info: sourceInfo,
-                RequiresTranscoding: false);
+                localFilePath: source,
+                sourceInfo: sourceInfo);
 
             return SourceResolutionResult.Success(resolvedSource);
         }

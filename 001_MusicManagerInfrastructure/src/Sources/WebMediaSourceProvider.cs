@@ -212,7 +212,7 @@ public sealed partial class WebMediaSourceProvider : ISourceProvider
             return new SourceInfo
             {
                 SourceUri = source,
-                SourceType = SourceType.Web,
+                SourceType = SourceType.RemoteUrl,
                 Title = Path.GetFileName(source)
             };
         }
@@ -288,7 +288,7 @@ public sealed partial class WebMediaSourceProvider : ISourceProvider
         return new SourceInfo
         {
             SourceUri = source,
-            SourceType = SourceType.Web
+            SourceType = SourceType.RemoteUrl
         };
     }
 
@@ -403,9 +403,9 @@ public sealed partial class WebMediaSourceProvider : ISourceProvider
 
         // Prefer audio extensions over thumbnails (.webp, .jpg, .png)
         string actualFile = tempFiles.FirstOrDefault(f => AudioExtensions.Contains(Path.GetExtension(f))) ?? tempFiles[0];
-        // IsTemporary marks the file as living in the temp folder; it is not deleted here on
+        // isTemporaryFile marks the file as living in the temp folder; it is not deleted here on
         // success.
-        var resolved = new ResolvedAudioSource(actualFile, info, IsTemporary: true);
+        var resolved = new ResolvedAudioSource(actualFile, info, isTemporaryFile: true);
         return SourceResolutionResult.Success(resolved);
     }
 
@@ -455,7 +455,7 @@ public sealed partial class WebMediaSourceProvider : ISourceProvider
             return new SourceInfo
             {
                 SourceUri = source,
-                SourceType = SourceType.Web,
+                SourceType = SourceType.RemoteUrl,
                 Title = title,
                 ArtistOrUploader = uploader,
                 Duration = duration,
@@ -467,7 +467,7 @@ public sealed partial class WebMediaSourceProvider : ISourceProvider
             return new SourceInfo
             {
                 SourceUri = source,
-                SourceType = SourceType.Web
+                SourceType = SourceType.RemoteUrl
             };
         }
     }

@@ -13,4 +13,10 @@ public interface IJsRuntimeDetector
     Task<JsRuntimeDetectionResult> DetectJsRuntimeAsync(
         string explicitPath = null,
         CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// The folder in which the application keeps its own runtime; the detector searches it, and
+    /// installing a runtime puts it there.
+    /// </summary>
+    string BundledRuntimeDirectory { get; }
 }

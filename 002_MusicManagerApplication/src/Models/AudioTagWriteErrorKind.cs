@@ -15,4 +15,10 @@ public enum AudioTagWriteErrorKind
     FFmpegMissing,
     InvalidInput,
     UnsupportedFormat,
+    None,
+    FileNotFound,
+    FileLocked,
+    AccessDenied,
+    CorruptOrUnsupportedFormat,
+    ValidationFailed,
 }

@@ -2,7 +2,7 @@ using MusicManager.Domain.ValueObjects;
 
 namespace MusicManager.Application.Models;
 
-public sealed record MetadataMatchEvidence(string Factor, double Score, string Description);
+public sealed record MetadataMatchEvidence(string Criterion, double Score, string Reason);
 
 /// <summary>
 /// Evidence lists the scored factors behind Confidence; a version conflict is flagged apart from

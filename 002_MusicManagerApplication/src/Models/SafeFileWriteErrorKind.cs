@@ -12,5 +12,8 @@ public enum SafeFileWriteErrorKind
     FileLocked = 2,
     AccessDenied = 3,
     ValidationFailed = 4,
-    Unknown = 5
+    Unknown = 5,
+    InternalError = 6,
+    InvalidInput = 7,
+    Cancelled = 8
 }

@@ -1,24 +1,6 @@
 namespace MusicManager.Application.Models;
 
 /// <summary>
-/// Categorization of potential file system transactional failures.
-/// </summary>
-public enum SafeFileWriteErrorKind
-{
-    /// <summary>Unknown error.</summary>
-    Unknown = 0,
-
-    /// <summary>Target file is locked by another process.</summary>
-    FileLocked = 1,
-
-    /// <summary>Disk is full or the OS reported an I/O fault.</summary>
-    OutOfSpaceOrIoError = 2,
-
-    /// <summary>Data integrity verification failed after writing.</summary>
-    VerificationFailed = 3
-}
-
-/// <summary>
 /// Represents the result of a transactional file write operation.
 /// </summary>
 public sealed record SafeFileWriteResult

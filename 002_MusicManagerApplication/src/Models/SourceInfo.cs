@@ -6,27 +6,6 @@ using MusicManager.Domain;
 namespace MusicManager.Application.Models;
 
 /// <summary>
-/// Type of the input source.
-/// </summary>
-public enum SourceType
-{
-    /// <summary>Unknown source type.</summary>
-    Unknown = 0,
-
-    /// <summary>YouTube video source.</summary>
-    YouTube = 1,
-
-    /// <summary>Spotify track link source.</summary>
-    Spotify = 2,
-
-    /// <summary>Any other direct HTTP/HTTPS URL.</summary>
-    GenericUrl = 3,
-
-    /// <summary>Local filesystem path source.</summary>
-    LocalFile = 4
-}
-
-/// <summary>
 /// Represents metadata properties about an input source parsed from a URL or local file.
 /// </summary>
 public sealed record SourceInfo

@@ -194,7 +194,7 @@ public sealed class LibraryService : ILibraryService
             track.Metadata = readResult.Metadata ?? new Domain.ValueObjects.TrackMetadata();
             track.EmbeddedArtwork = readResult.EmbeddedArtwork;
             track.Duration = readResult.Duration;
-            track.Status = Domain.Enums.ProcessingStatus.Scanned;
+            track.Status = Domain.Enums.ProcessingStatus.Processed;
             track.DateModified = System.DateTimeOffset.UtcNow;
 
             await _trackRepository.UpdateAsync(track, cancellationToken);

@@ -68,15 +68,15 @@ public sealed class LoadTrackService : ILoadTrackService
 
             // Erstelle neuen Track mit den gelesenen Metadaten
             var track = new Track(
-                Id: Guid.NewGuid(),
-                FilePath: filePath,
-                OriginalMetadata: result.Metadata ?? new TrackMetadata(
-                    Artist: null, Title: null, Album: null, Isrc: null, Genre: null,
-                    TrackNumber: null, Year: null, DiscNumber: null, Duration: null,
-                    CoverArtUrl: null, IsCompilation: false, BitrateKbps: null, SampleRateHz: null, Composer: null),
-                EmbeddedArtwork: result.EmbeddedArtwork,
-                Duration: result.Duration,
-                Status: ProcessingStatus.MetadataResolved);
+                id: Guid.NewGuid(),
+                filePath: filePath,
+                metadata: result.Metadata ?? new TrackMetadata(
+                    artist: null, title: null, album: null, isrc: null, genre: null,
+                    trackNumber: null, year: null, discNumber: null,
+                    isCompilation: false, composer: null),
+                embeddedArtwork: result.EmbeddedArtwork,
+                duration: result.Duration,
+                status: ProcessingStatus.Processed);
 
             _logger.LogInformation("Track erfolgreich geladen: '{FilePath}' (Id: {TrackId}).", filePath, track.Id);
             return TrackLoadResult.Success(track);

@@ -240,7 +240,7 @@ public sealed class TrackProcessingPipeline : ITrackProcessingPipeline
                 currentMetadata = currentMetadata with { Artist = sourceInfo.ArtistOrUploader };
             }
 
-            string? selectedReleaseGroupId = null;
+            string? selectedReleaseId = null;
 
             // 4. Search MusicBrainz for metadata
             if (request.Options.AutoSearchMetadata && (!string.IsNullOrWhiteSpace(currentMetadata.Title) || !string.IsNullOrWhiteSpace(currentMetadata.Artist)))
@@ -270,11 +270,11 @@ public sealed class TrackProcessingPipeline : ITrackProcessingPipeline
                             // the candidate lacks are dropped.
                             currentMetadata = bestCandidate.Metadata;
                             // The value stored under the "MusicBrainzReleaseId" key is passed to
-                            // artwork search as the release-group id; it stays null when the
-                            // candidate carries no such identifier.
-                            if (bestCandidate.ProviderIdentifiers.TryGetValue("MusicBrainzReleaseId", out var relGroupId))
+                            // artwork search as the release id; it stays null when the candidate
+                            // carries no such identifier.
+                            if (bestCandidate.ProviderIdentifiers.TryGetValue("MusicBrainzReleaseId", out var releaseId))
                             {
-                                selectedReleaseGroupId = relGroupId;
+                                selectedReleaseId = releaseId;
                             }
                         }
                         else
@@ -313,11 +313,11 @@ public sealed class TrackProcessingPipeline : ITrackProcessingPipeline
                 try
                 {
                     var artworkSearchRequest = new ArtworkSearchRequest(
-                        KnownProviderReleaseGroupId: selectedReleaseGroupId,
-                        KnownProviderReleaseId: null,
+                        ReleaseId: selectedReleaseId,
+                        ReleaseGroupId: null,
                         Artist: currentMetadata.Artist,
                         Album: currentMetadata.Album,
-                        FallbackImageUrl: sourceInfo.ThumbnailUrl);
+                        FallbackThumbnailUrl: sourceInfo.ThumbnailUrl);
 
                     var artworkResult = await _artworkSearchService.SearchAsync(artworkSearchRequest, cancellationToken).ConfigureAwait(false);
                     if (artworkResult.IsSuccess && artworkResult.Candidates.Count > 0)
@@ -376,17 +376,17 @@ public sealed class TrackProcessingPipeline : ITrackProcessingPipeline
             Track track;
             try
             {
-                // ProcessingStatus is Completed even when some warnings were collected above.
+                // ProcessingStatus is Processed even when some warnings were collected above.
                 track = new Track(
-                    Id: Guid.NewGuid(),
-                    FilePath: finalOutputPath,
-                    Metadata: currentMetadata,
-                    ArtworkData: selectedArtworkData,
-                    Duration: sourceInfo.Duration,
-                    ProcessingStatus: ProcessingStatus.Completed,
-                    CreatedAt: DateTimeOffset.UtcNow,
-                    UpdatedAt: DateTimeOffset.UtcNow,
-                    Tags: null);
+                    id: Guid.NewGuid(),
+                    filePath: finalOutputPath,
+                    metadata: currentMetadata,
+                    embeddedArtwork: selectedArtworkData,
+                    duration: sourceInfo.Duration,
+                    status: ProcessingStatus.Processed,
+                    dateAdded: DateTimeOffset.UtcNow,
+                    dateModified: DateTimeOffset.UtcNow,
+                    providerIdentifiers: null);
 
                 var libraryResult = await _libraryService.AddOrUpdateTrackAsync(track, cancellationToken).ConfigureAwait(false);
                 if (!libraryResult.IsSuccess)
@@ -411,7 +411,7 @@ public sealed class TrackProcessingPipeline : ITrackProcessingPipeline
                     currentMetadata,
                     selectedArtworkData,
                     sourceInfo.Duration,
-                    ProcessingStatus.Completed,
+                    ProcessingStatus.Processed,
                     null,
                     null,
                     null);

@@ -116,13 +116,13 @@ public sealed class CoverArtArchiveProvider : IArtworkProvider
             try
             {
                 var candidate = new ArtworkCandidate(
-                    ProviderName: Name,
-                    Url: image.Image,
-                    Width: null,
-                    Height: null,
-                    ExternalId: releaseId,
-                    ImageType: imageType,
-                    Confidence: confidence);
+                    provider: Name,
+                    url: image.Image,
+                    width: null,
+                    height: null,
+                    releaseId: releaseId,
+                    type: imageType,
+                    confidence: confidence);
 
                 candidates.Add(candidate);
             }
