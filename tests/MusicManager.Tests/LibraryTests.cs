@@ -15,9 +15,9 @@ public class LibraryTests
     private readonly string _directory = TestFiles.NewDirectory();
 
     /// <summary>A library on a new database file, set up as the program starts it.</summary>
-    private async Task<LibraryService> NewLibraryAsync()
+    internal static async Task<LibraryService> NewLibraryAsync(string directory)
     {
-        var options = new DatabaseOptions { DatabasePath = Path.Combine(_directory, "db", "library.db") };
+        var options = new DatabaseOptions { DatabasePath = Path.Combine(directory, "db", "library.db") };
         var factory = new PooledDbContextFactory<MusicManagerDbContext>(
             new DbContextOptionsBuilder<MusicManagerDbContext>().UseSqlite(options.ConnectionString).Options);
         await new SqliteDatabaseInitializer(factory, options).InitializeAsync();
@@ -27,7 +27,7 @@ public class LibraryTests
     [Fact]
     public async Task Library_AddsSearchesRescansAndRemovesTracks()
     {
-        var library = await NewLibraryAsync();
+        var library = await NewLibraryAsync(_directory);
         var file = TestFiles.Tone(_directory, "alpha.mp3", 2, "title=Alpha Song (Remaster)", "artist=Anna Berg");
         var alpha = new Track(Guid.NewGuid(), file, new TrackMetadata(title: "Alpha Song", artist: "Anna Berg", year: 1999));
         var beta = new Track(Guid.NewGuid(), Path.Combine(_directory, "beta.mp3"), new TrackMetadata(title: "Beta", artist: "Tom Lind", year: 2005));
@@ -52,7 +52,7 @@ public class LibraryTests
     [Fact]
     public async Task Library_SamePathAgain_UpdatesTheEntryUnderItsId()
     {
-        var library = await NewLibraryAsync();
+        var library = await NewLibraryAsync(_directory);
         var path = Path.Combine(_directory, "song.mp3");
         var first = new Track(Guid.NewGuid(), path, new TrackMetadata(title: "Old"));
         await library.AddOrUpdateTrackAsync(first);
@@ -67,7 +67,7 @@ public class LibraryTests
     [Fact]
     public async Task RemoveTrack_UnknownId_Fails()
     {
-        var library = await NewLibraryAsync();
+        var library = await NewLibraryAsync(_directory);
 
         Assert.False((await library.RemoveTrackAsync(Guid.NewGuid())).IsSuccess);
     }
