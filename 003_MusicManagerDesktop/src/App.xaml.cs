@@ -173,7 +173,9 @@ public partial class App : System.Windows.Application
         // provider.
         DispatcherUnhandledException -= OnDispatcherUnhandledException;
         AppDomain.CurrentDomain.UnhandledException -= OnAppDomainUnhandledException;
-        _serviceProvider?.Dispose();
+        // The queue service is only IAsyncDisposable, so the container is disposed asynchronously;
+        // a synchronous Dispose would throw for it.
+        _serviceProvider?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         base.OnExit(e);
     }
 }

@@ -81,7 +81,7 @@ public sealed partial class QueueItemViewModel : ObservableObject
     /// A new status that can be stopped must be added here, since IsActive and IsIndeterminate
     /// derive from this list.
     /// </summary>
-    public bool CanCancel => Status is QueueItemStatus.Pending or QueueItemStatus.ResolvingUrl or QueueItemStatus.Downloading or QueueItemStatus.Converting or QueueItemStatus.FetchingMetadata or QueueItemStatus.FetchingCover or QueueItemStatus.EmbeddingTags;
+    public bool CanCancel => Status is QueueItemStatus.Pending or QueueItemStatus.ResolvingSource or QueueItemStatus.Downloading or QueueItemStatus.Converting or QueueItemStatus.SearchingMetadata or QueueItemStatus.SearchingArtwork or QueueItemStatus.WritingTags;
     public bool CanRetry => Status is QueueItemStatus.Failed or QueueItemStatus.Cancelled;
     public bool CanRemove => Status is QueueItemStatus.Failed or QueueItemStatus.Completed or QueueItemStatus.Cancelled;
     public bool CanOpenInEditor => Status == QueueItemStatus.Completed && !string.IsNullOrEmpty(FilePath);
@@ -139,12 +139,12 @@ public sealed partial class QueueItemViewModel : ObservableObject
     public string StatusDisplay => Status switch
     {
         QueueItemStatus.Pending => "Wartend",
-        QueueItemStatus.ResolvingUrl => "Quelle auflösen...",
+        QueueItemStatus.ResolvingSource => "Quelle auflösen...",
         QueueItemStatus.Downloading => "Herunterladen...",
         QueueItemStatus.Converting => "Audio konvertieren...",
-        QueueItemStatus.FetchingMetadata => "Metadaten suchen...",
-        QueueItemStatus.FetchingCover => "Cover suchen...",
-        QueueItemStatus.EmbeddingTags => "Tags schreiben...",
+        QueueItemStatus.SearchingMetadata => "Metadaten suchen...",
+        QueueItemStatus.SearchingArtwork => "Cover suchen...",
+        QueueItemStatus.WritingTags => "Tags schreiben...",
         QueueItemStatus.Completed => "Fertig",
         QueueItemStatus.Failed => "Fehler",
         QueueItemStatus.Cancelled => "Abgebrochen",

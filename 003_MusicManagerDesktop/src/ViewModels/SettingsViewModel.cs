@@ -146,7 +146,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
         // These lists only feed the pickers; loaded values are applied as they are, even if they
         // are not in these lists.
-        AvailableBitrates = new[] { AudioBitrate.Kbps128, AudioBitrate.Kbps192, AudioBitrate.Kbps256, AudioBitrate.Kbps320 };
+        AvailableBitrates = new[] { AudioBitrate.Cbr128, AudioBitrate.Cbr192, AudioBitrate.Cbr256, AudioBitrate.Cbr320 };
         AvailableArtworkSizes = new[] { 500, 1000, 1500, 3000 };
         AvailableConcurrencyOptions = new[] { 1, 2, 3, 4, 5, 6, 8 };
     }
