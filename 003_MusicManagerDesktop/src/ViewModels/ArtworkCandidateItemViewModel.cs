@@ -157,7 +157,7 @@ public sealed partial class ArtworkCandidateItemViewModel : ObservableObject
         }
     }
 
-    private static ImageSource? CreateBitmapImage(byte[] bytes)
+    internal static ImageSource? CreateBitmapImage(byte[] bytes)
     {
         try
         {
