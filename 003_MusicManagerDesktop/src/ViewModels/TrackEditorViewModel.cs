@@ -52,13 +52,10 @@ public sealed partial class TrackEditorViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasTrack))]
     [NotifyCanExecuteChangedFor(nameof(SearchMetadataCommand))]
     [NotifyCanExecuteChangedFor(nameof(SearchArtworkCommand))]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
     private Track? _currentTrack;
-
-    public bool HasTrack => CurrentTrack is not null;
 
     [ObservableProperty]
     private string? _filePath;
@@ -112,10 +109,7 @@ public sealed partial class TrackEditorViewModel : ObservableObject
     private string? _comment;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasArtwork))]
     private ImageSource? _artworkImage;
-
-    public bool HasArtwork => ArtworkImage is not null;
 
     public ObservableCollection<MetadataCandidateItemViewModel> MetadataCandidates { get; } = new();
 
