@@ -124,7 +124,11 @@ public partial class App : System.Windows.Application
         services.AddSingleton<IWriteTagsService, WriteTagsService>();
         services.AddSingleton<ILibraryService, LibraryService>();
         services.AddSingleton<ITrackProcessingPipeline, TrackProcessingPipeline>();
-        services.AddSingleton<IProcessingQueueService, ProcessingQueueService>();
+        // The saved concurrency is read once here, so a changed value takes effect from the next start.
+        services.AddSingleton<IProcessingQueueService>(serviceProvider => new ProcessingQueueService(
+            serviceProvider.GetRequiredService<ITrackProcessingPipeline>(),
+            serviceProvider.GetRequiredService<ISettingsService>().GetSettingsAsync().GetAwaiter().GetResult().MaxQueueConcurrency,
+            serviceProvider.GetService<ILogger<ProcessingQueueService>>()));
         services.AddSingleton<IFileDialogService, WindowsFileDialogService>();
         services.AddSingleton<IMessageDialogService, WindowsMessageDialogService>();
         // Transient view models get a fresh instance per resolve, while the services they use are
