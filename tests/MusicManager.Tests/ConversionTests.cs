@@ -44,4 +44,22 @@ public class ConversionTests
         Assert.False(result.WasReEncoded);
         Assert.Equal(128, result.OutputBitrateKbps);
     }
+
+    [Fact]
+    public async Task Aac_IsReEncoded_EvenWhereCopyingIsAllowed()
+    {
+        var m4a = TestFiles.Tone(_directory, "tone.m4a");
+
+        var result = await _service.ConvertToMp3Async(new AudioConversionRequest
+        {
+            SourceFilePath = m4a,
+            TargetFilePath = Path.Combine(_directory, "tone-from-aac.mp3"),
+            TargetBitrate = AudioBitrate.VbrV0
+        });
+
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        Assert.True(result.WasReEncoded);
+        using var file = TagLib.File.Create(result.TargetFilePath!);
+        Assert.Contains("Layer 3", file.Properties.Description);
+    }
 }

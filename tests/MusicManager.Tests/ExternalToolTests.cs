@@ -20,6 +20,19 @@ public class ExternalToolTests
     }
 
     [Fact]
+    public async Task FfmpegDetection_PassesOverAConfiguredProgramThatDoesNotAnswer()
+    {
+        var hanging = Path.Combine(TestFiles.NewDirectory(), "ffmpeg");
+        await File.WriteAllTextAsync(hanging, "#!/bin/sh\nexec sleep 30\n");
+        File.SetUnixFileMode(hanging, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var result = await new FfmpegDetector().DetectFFmpegAsync(hanging);
+
+        Assert.True(result.IsAvailable, result.ErrorDetails);
+        Assert.NotEqual(hanging, result.ExecutablePath);
+    }
+
+    [Fact]
     public async Task Install_WhoseDownloadFails_ReportsAFailure_AndACertificateErrorAsSuch()
     {
         var refused = await Service(new AnsweringHandler(_ => new HttpResponseMessage(HttpStatusCode.InternalServerError))).DownloadAndInstallYtDlpAsync();

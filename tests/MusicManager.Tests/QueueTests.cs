@@ -1,4 +1,5 @@
 using System.Net;
+using MusicManager.Application.Abstractions;
 using MusicManager.Application.Models;
 using MusicManager.Application.Services;
 using MusicManager.Infrastructure.Artwork;
@@ -128,6 +129,18 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task WebLinkInfo_WithoutANumericDuration_KeepsTitleAndUploader()
+    {
+        var ytDlp = Path.Combine(_directory, "yt-dlp.exe");
+        await File.WriteAllTextAsync(ytDlp, "#!/bin/sh\necho '{\"title\": \"Morning Light\", \"uploader\": \"Anna Berg\", \"duration\": null}'\n");
+        File.SetUnixFileMode(ytDlp, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var info = await new WebMediaSourceProvider(new FoundYtDlp(ytDlp)).GetSourceInfoAsync("https://example.org/live");
+
+        Assert.Equal(("Morning Light", "Anna Berg", null), (info.Title, info.ArtistOrUploader, info.Duration));
+    }
+
+    [Fact]
     public async Task Queue_CancelsPending_RetriesFailed_AndRemovesOnlyFinishedItems()
     {
         var (queue, _) = await NewQueueAsync();
@@ -148,6 +161,13 @@ public class QueueTests
         Assert.True(await queue.RemoveItemAsync(pending.Id));
         Assert.True(await queue.RemoveItemAsync(failed.Id));
         Assert.Empty(await queue.GetQueueItemsAsync());
+    }
+
+    /// <summary>Reports yt-dlp at the given path.</summary>
+    private sealed class FoundYtDlp(string path) : IYtDlpDetector
+    {
+        public Task<YtDlpDetectionResult> DetectYtDlpAsync(string? explicitPath = null, CancellationToken cancellationToken = default) =>
+            Task.FromResult(YtDlpDetectionResult.Found(path, "test"));
     }
 
     /// <summary>Serves one audio file under any name ending in "morning-light.wav"; every other path is a 404.</summary>

@@ -13,10 +13,10 @@ namespace MusicManager.Infrastructure.Artwork;
 public sealed class InMemoryArtworkCache : IArtworkCache
 {
     /// <summary>
-    /// Case-insensitive keys mean URLs differing only in letter case share one entry, even though
+    /// Keys are compared exactly, so URLs differing only in letter case are separate entries, as
     /// URL paths can be case-sensitive on the server.
     /// </summary>
-    private readonly ConcurrentDictionary<string, ArtworkData> _cache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, ArtworkData> _cache = new(StringComparer.Ordinal);
 
     /// <inheritdoc/>
     public bool TryGet(string imageUrl, [NotNullWhen(true)] out ArtworkData? artworkData)

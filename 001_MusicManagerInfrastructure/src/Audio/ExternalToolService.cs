@@ -147,7 +147,7 @@ public sealed class ExternalToolService : IExternalToolService
                 result.ErrorDetails ?? "yt-dlp.exe wurde heruntergeladen, konnte aber nicht ausgeführt werden.",
                 isCertificateError: false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             DeleteTempFile(tempFile);
             throw;
@@ -223,7 +223,7 @@ public sealed class ExternalToolService : IExternalToolService
                     progress?.Report(85);
                     break;
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
                     lastDownloadError = ex;
                     _logger?.LogWarning(ex, "ffmpeg download from {Url} failed, trying fallback…", candidate);
@@ -271,7 +271,7 @@ public sealed class ExternalToolService : IExternalToolService
             return ToolInstallResult.Failure(
                 result.ErrorDetails ?? "ffmpeg.exe wurde heruntergeladen, konnte aber nicht ausgeführt werden.");
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             DeleteTempFile(tempZip);
             throw;
@@ -302,7 +302,7 @@ public sealed class ExternalToolService : IExternalToolService
             progress?.Report(5);
 
             // Try the official x86_64 build first, then fall back to the x86 build if the primary
-            // download fails.
+            // download fails or the downloaded build does not run here.
             string? downloadUrl = null;
             Exception? lastDownloadError = null;
 
@@ -365,11 +365,16 @@ public sealed class ExternalToolService : IExternalToolService
                         return ToolInstallResult.Success();
                     }
 
+                    if (candidate != QuickJsFallbackDownloadUrl)
+                    {
+                        continue;
+                    }
+
                     return ToolInstallResult.Failure(
                         result.ErrorDetails ?? "Die QuickJS-Runtime (qjs.exe) wurde heruntergeladen, konnte aber nicht ausgeführt werden.",
                         isCertificateError: false);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
                     lastDownloadError = ex;
                     _logger?.LogWarning(ex, "QuickJS download from {Url} failed, trying fallback…", candidate);
@@ -381,7 +386,7 @@ public sealed class ExternalToolService : IExternalToolService
                 lastDownloadError is not null ? BuildErrorMessage(lastDownloadError) : "Download der QuickJS-Runtime fehlgeschlagen.",
                 lastDownloadError is not null && IsCertificateError(lastDownloadError));
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             DeleteTempFile(tempFile);
             throw;

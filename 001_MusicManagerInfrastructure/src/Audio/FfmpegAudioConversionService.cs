@@ -111,9 +111,9 @@ public sealed class FfmpegAudioConversionService : IAudioConversionService
             sourceBitrate = sourceMediaFile.Properties?.AudioBitrate;
 
             var isMp3 = string.Equals(Path.GetExtension(request.SourceFilePath), ".mp3", StringComparison.OrdinalIgnoreCase);
-            // A file counts as MPEG audio by extension or by TagLib's codec description, so an MP3
-            // with another extension can still be copied.
-            var isMpeg = sourceMediaFile.Properties?.Description?.Contains("MPEG", StringComparison.OrdinalIgnoreCase) == true ||
+            // A file counts as MP3 by extension or by TagLib's codec description, so an MP3 with
+            // another extension can still be copied; other MPEG audio (AAC, Layer 2) is re-encoded.
+            var isMpeg = sourceMediaFile.Properties?.Description?.Contains("Layer 3", StringComparison.OrdinalIgnoreCase) == true ||
                          sourceMediaFile.Properties?.Description?.Contains("MP3", StringComparison.OrdinalIgnoreCase) == true;
 
             if (request.AvoidUnnecessaryReEncoding && (isMp3 || isMpeg))

@@ -116,7 +116,7 @@ public sealed class FfmpegDetector : IFFmpegDetector
                         }
                     }
                 }
-                catch
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     // Ignore invalid directory formats inside PATH
                 }
@@ -175,9 +175,10 @@ public sealed class FfmpegDetector : IFFmpegDetector
                 }
             }
         }
-        catch
+        catch (Exception) when (!cancellationToken.IsCancellationRequested)
         {
-            // Ignore timeouts or failures in path finding utilities
+            // Ignore timeouts or failures in path finding utilities; the caller's cancellation
+            // propagates.
         }
 
         return null;
@@ -210,7 +211,17 @@ public sealed class FfmpegDetector : IFFmpegDetector
             var outputTask = process.StandardOutput.ReadToEndAsync(cts.Token);
             var errorTask = process.StandardError.ReadToEndAsync(cts.Token);
 
-            await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+            try
+            {
+                await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                // A candidate that does not answer in time is killed, so it does not keep running
+                // once the Process object is disposed.
+                try { process.Kill(entireProcessTree: true); } catch { }
+                throw;
+            }
 
             var output = await outputTask.ConfigureAwait(false);
             var error = await errorTask.ConfigureAwait(false);
@@ -230,10 +241,10 @@ public sealed class FfmpegDetector : IFFmpegDetector
 
             return FFmpegDetectionResult.NotFound($"The executable at '{candidatePath}' failed validation or did not return a valid FFmpeg version string.");
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            // Cancellation, including the 3-second limit, propagates instead of becoming a
-            // NotFound result, so a hung candidate aborts detection.
+            // Only the caller's cancellation propagates; the 3-second limit ends in the NotFound
+            // result below, so the search goes on with the next location.
             throw;
         }
         catch (Exception ex)

@@ -255,7 +255,17 @@ public sealed class JsRuntimeDetector : IJsRuntimeDetector
             var stdoutTask = process.StandardOutput.ReadToEndAsync(cts.Token);
             var stderrTask = process.StandardError.ReadToEndAsync(cts.Token);
 
-            await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+            try
+            {
+                await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                // A candidate that does not answer in time is killed, so it does not keep running
+                // once the Process object is disposed.
+                try { process.Kill(entireProcessTree: true); } catch { }
+                throw;
+            }
 
             var stdout = await stdoutTask.ConfigureAwait(false);
             var stderr = await stderrTask.ConfigureAwait(false);
@@ -278,7 +288,7 @@ public sealed class JsRuntimeDetector : IJsRuntimeDetector
         {
             return JsRuntimeDetectionResult.NotFound($"Zeitüberschreitung bei der Prüfung von '{candidatePath}'.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Any start failure, for example a file that is not a valid executable, counts as this
             // candidate being unavailable rather than as an error for the whole search.

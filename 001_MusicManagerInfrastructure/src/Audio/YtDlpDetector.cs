@@ -111,7 +111,8 @@ public sealed class YtDlpDetector : IYtDlpDetector
 
     /// <summary>
     /// Runs "yt-dlp --version" and treats exit code 0 with non-blank output as a working
-    /// executable; any other outcome becomes a NotFound result instead of an exception.
+    /// executable; any other outcome but the caller's cancellation becomes a NotFound result
+    /// instead of an exception.
     /// </summary>
     private static async Task<YtDlpDetectionResult> TestCandidateAsync(string candidatePath, CancellationToken cancellationToken)
     {
@@ -142,7 +143,17 @@ public sealed class YtDlpDetector : IYtDlpDetector
             var stdoutTask = process.StandardOutput.ReadToEndAsync(cts.Token);
             var stderrTask = process.StandardError.ReadToEndAsync(cts.Token);
 
-            await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+            try
+            {
+                await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                // A candidate that does not answer in time is killed, so it does not keep running
+                // once the Process object is disposed.
+                try { process.Kill(entireProcessTree: true); } catch { }
+                throw;
+            }
 
             var exitCode = process.ExitCode;
             var stdout = await stdoutTask.ConfigureAwait(false);
@@ -160,7 +171,7 @@ public sealed class YtDlpDetector : IYtDlpDetector
             // Timed-out version query check
             return YtDlpDetectionResult.NotFound($"Execution of '{candidatePath} --version' timed out.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return YtDlpDetectionResult.NotFound($"Failed to execute '{candidatePath}': {ex.Message}");
         }

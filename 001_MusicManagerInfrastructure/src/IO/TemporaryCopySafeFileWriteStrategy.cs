@@ -133,7 +133,11 @@ namespace MusicManager.Infrastructure.IO
                 return SafeFileWriteResult.Failure($"Fehler beim Erstellen der temporären Datei: {ex.Message}", SafeFileWriteErrorKind.InternalError);
             }
 
-            cancellationToken.ThrowIfCancellationRequested();
+            if (cancellationToken.IsCancellationRequested)
+            {
+                TryDeleteFile(tempFilePath);
+                cancellationToken.ThrowIfCancellationRequested();
+            }
 
             // 2. Mutation auf die temporäre Kopie anwenden
             try

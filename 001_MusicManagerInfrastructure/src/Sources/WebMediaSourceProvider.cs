@@ -441,7 +441,7 @@ public sealed partial class WebMediaSourceProvider : ISourceProvider
             TimeSpan? duration = null;
             // Non-numeric or missing duration leaves it null; fractional seconds are kept, e.g.
             // 212.5 becomes 3:32.5.
-            if (root.TryGetProperty("duration", out var durElem) && durElem.TryGetDouble(out var durationSeconds))
+            if (root.TryGetProperty("duration", out var durElem) && durElem.ValueKind == JsonValueKind.Number && durElem.TryGetDouble(out var durationSeconds))
             {
                 duration = TimeSpan.FromSeconds(durationSeconds);
             }
