@@ -56,12 +56,17 @@ public class MetadataSearchTests
         var working = MusicBrainz();
         var request = new MetadataSearchRequest(new TrackMetadata(title: "Morning Light", artist: "Anna Berg"));
 
+        var timingOut = new AnsweringHandler(_ => throw new TaskCanceledException());
+
         var partly = await Service(failing, working).SearchAsync(request);
         var failed = await Service(failing).SearchAsync(request);
+        var partlyTimedOut = await Service(timingOut, MusicBrainz()).SearchAsync(request);
 
         Assert.True(partly.IsSuccess);
         Assert.Single(partly.Warnings);
         Assert.Equal(3, partly.Candidates.Count);
+        Assert.True(partlyTimedOut.IsSuccess);
+        Assert.Single(partlyTimedOut.Warnings);
         Assert.Contains("recording:\"Morning Light\" AND artist:\"Anna Berg\"", Uri.UnescapeDataString(working.Requests.Single().Query));
         Assert.False(failed.IsSuccess);
         Assert.Single(failed.Warnings);
@@ -101,6 +106,7 @@ public class MatchingRulesTests
     {
         Assert.True(Match(new(title: "Morning Light (Remix)"), new(title: "Morning Light")).HasVersionConflict);
         Assert.False(Match(new(title: "Morning Light (Live)"), new(title: "Morning Light - Live")).HasVersionConflict);
+        Assert.Equal(["Extended Mix"], _normalizer.Normalize(new TrackMetadata(title: "Morning Light (Extended Mix)")).VersionTags);
     }
 
     [Fact]

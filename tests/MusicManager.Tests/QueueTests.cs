@@ -141,6 +141,35 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task Queue_ItemCancelledWhilePending_ThenRetried_RunsOnce()
+    {
+        var (queue, _) = await NewQueueAsync();
+        var wav = TestFiles.Tone(_directory, "recording.wav", 3, Tags);
+        var runs = 0;
+        var completed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        queue.ItemUpdated += (_, e) =>
+        {
+            if (e.Item.Status == QueueItemStatus.ResolvingSource)
+            {
+                Interlocked.Increment(ref runs);
+            }
+            if (e.Item.Status == QueueItemStatus.Completed)
+            {
+                completed.TrySetResult();
+            }
+        };
+
+        var item = await queue.AddItemAsync(wav, _options);
+        await queue.CancelItemAsync(item.Id);
+        await queue.RetryItemAsync(item.Id);
+        await queue.StartProcessingAsync();
+        await completed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        await queue.DisposeAsync();
+
+        Assert.Equal(1, runs);
+    }
+
+    [Fact]
     public async Task Queue_CancelsPending_RetriesFailed_AndRemovesOnlyFinishedItems()
     {
         var (queue, _) = await NewQueueAsync();

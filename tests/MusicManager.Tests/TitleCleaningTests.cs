@@ -15,10 +15,10 @@ public class TitleCleaningTests
     }
 
     [Fact]
-    public void CleanKeepCommon_KeepsTitlesWithSignals_AndOmitsPureNoise()
+    public void CleanKeepCommon_KeepsTitlesWithSignals_AndCleansTheOthers()
     {
         Assert.Equal(new CleaningResult("Sweden - Song (Official Video)", false), _service.CleanKeepCommon("Sweden - Song (Official Video)"));
-        Assert.Equal(new CleaningResult("", false), _service.CleanKeepCommon("Some Long Song Title Here [HD]"));
+        Assert.Equal(new CleaningResult("Some Long Song Title Here", false), _service.CleanKeepCommon("Some Long Song Title Here [HD]"));
     }
 
     [Fact]

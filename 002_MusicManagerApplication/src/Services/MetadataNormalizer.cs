@@ -225,10 +225,10 @@ public sealed partial class MetadataNormalizer : IMetadataNormalizer
     private static partial Regex VersionAcousticRegex();
 
     /// <summary>
-    /// The lookbehind keeps "Extended Mix" out of the Remix tag, but any other word before "Mix"
-    /// (for example "Club Mix") counts as a remix.
+    /// The lookbehind, checked right before "Mix", keeps "Extended Mix" out of the Remix tag, but
+    /// any other word before "Mix" (for example "Club Mix") counts as a remix.
     /// </summary>
-    [GeneratedRegex(@"\b(Remix(es)?|(?<!Extended\s+)(?:\b\w+\s+)*Mix)\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(Remix(es)?|(?:\b\w+\s+)*(?<!Extended\s+)Mix)\b", RegexOptions.IgnoreCase)]
     private static partial Regex VersionRemixRegex();
 
     [GeneratedRegex(@"\bRadio\s+Edit\b", RegexOptions.IgnoreCase)]

@@ -409,6 +409,8 @@ public sealed class ProcessingQueueService : IProcessingQueueService, IAsyncDisp
                         continue;
                     }
 
+                    // Taken off Pending at once, so a second copy of the id is dropped as well.
+                    currentItem.Status = QueueItemStatus.ResolvingSource;
                     item = currentItem;
                 }
 
@@ -440,7 +442,7 @@ public sealed class ProcessingQueueService : IProcessingQueueService, IAsyncDisp
                             // Semaphore was disposed during application/service shutdown.
                         }
                     }
-                }, _serviceCts.Token);
+                });
             }
             catch (OperationCanceledException)
             {

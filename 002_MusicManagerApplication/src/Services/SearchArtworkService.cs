@@ -79,7 +79,7 @@ public sealed class SearchArtworkService : ISearchArtworkService
                     _logger.LogDebug("Artwork-Provider '{ProviderName}' lieferte {Count} Kandidaten.", provider.Name, providerCandidates.Count);
                 }
             }
-            catch (System.OperationCanceledException)
+            catch (System.OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 _logger.LogInformation("Artworksuche wurde abgebrochen.");
                 throw;

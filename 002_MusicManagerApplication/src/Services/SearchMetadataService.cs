@@ -96,7 +96,7 @@ public sealed class SearchMetadataService : ISearchMetadataService
                     _logger.LogDebug("Provider '{ProviderName}' lieferte {Count} Kandidaten.", provider.Name, providerCandidates.Count);
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 _logger.LogInformation("Metadatensuche wurde abgebrochen.");
                 throw;

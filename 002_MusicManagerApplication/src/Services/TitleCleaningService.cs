@@ -32,14 +32,6 @@ public partial class TitleCleaningService : ITitleCleaningService
         // 1. Retirer les parenthèses spécifiques (Official Video, Lyrics, etc.)
         cleaned = VideoTitleDecorationRegex().Replace(cleaned, "").Trim();
         cleaned = NormalizeSpaces(cleaned);
-        // When stripping removes everything, for example an input of only "(Official Video)", the
-        // trimmed original is restored and flagged, so a non-blank title never comes back empty
-        // from this step.
-        if (string.IsNullOrWhiteSpace(cleaned) && !string.IsNullOrWhiteSpace(title))
-        {
-            cleaned = title.Trim();
-            usedFallback = true;
-        }
 
         // 2. Supprimer les suffixes qu'on a laissés tout seuls
         foreach (var junk in JunkSuffixes)
@@ -60,13 +52,21 @@ public partial class TitleCleaningService : ITitleCleaningService
         // Normalisation des espaces
         cleaned = NormalizeSpaces(cleaned);
 
+        // When stripping removes everything, for example an input of only "(Official Video)" or
+        // "official video", the trimmed original is restored and flagged, so a non-blank title
+        // never comes back empty.
+        if (string.IsNullOrWhiteSpace(cleaned) && !string.IsNullOrWhiteSpace(title))
+        {
+            cleaned = title.Trim();
+            usedFallback = true;
+        }
+
         return (cleaned, usedFallback);
     }
 
     public CleaningResult CleanKeepCommon(string title)
     {
-        // The usedFallback flag from the default pass is passed through only when the title is
-        // kept. The omission branch always reports false.
+        // The usedFallback flag from the default pass is passed through in both branches.
         var (cleaned, usedFallback) = CleanDefault(title);
         
         var lower = cleaned.ToLowerInvariant();
@@ -101,16 +101,16 @@ public partial class TitleCleaningService : ITitleCleaningService
         bool isShortName = words.Length <= 2;
 
         // Any single signal keeps the whole trimmed input title, not the cleaned one. Because two
-        // words or fewer also counts, short results such as an artist name are kept rather than
-        // dropped.
+        // words or fewer also counts, a short result such as an artist name keeps its original
+        // form.
         if (hasEurovisionSeparator || hasImportantVersion || coverIntent || hasFeaturing || anime || isShortName || hasTvSize)
         {
             // Si on a décidé de garder, on retourne la version non nettoyée
             return (title.Trim(), usedFallback);
         }
 
-        // Sinon le titre ne contient que du bruit : "Omettre" est légitime.
-        return ("", false);
+        // Sinon le titre nettoyé suffit.
+        return (cleaned, usedFallback);
     }
 
     public CleaningResult CleanSafe(string title)
