@@ -29,37 +29,30 @@ public class ConversionTests
     }
 
     [Fact]
-    public async Task Mp3_ThatHasTheBitrateAlready_IsCopied()
+    public async Task Mp3_ThatHasTheBitrateAlready_IsCopied_AndAacIsReEncoded()
     {
         var mp3 = TestFiles.Tone(_directory, "tone.mp3");
+        var m4a = TestFiles.Tone(_directory, "tone.m4a");
 
-        var result = await _service.ConvertToMp3Async(new AudioConversionRequest
+        var copied = await _service.ConvertToMp3Async(new AudioConversionRequest
         {
             SourceFilePath = mp3,
             TargetFilePath = Path.Combine(_directory, "copy.mp3"),
             TargetBitrate = AudioBitrate.Cbr128
         });
-
-        Assert.True(result.IsSuccess, result.ErrorMessage);
-        Assert.False(result.WasReEncoded);
-        Assert.Equal(128, result.OutputBitrateKbps);
-    }
-
-    [Fact]
-    public async Task Aac_IsReEncoded_EvenWhereCopyingIsAllowed()
-    {
-        var m4a = TestFiles.Tone(_directory, "tone.m4a");
-
-        var result = await _service.ConvertToMp3Async(new AudioConversionRequest
+        var fromAac = await _service.ConvertToMp3Async(new AudioConversionRequest
         {
             SourceFilePath = m4a,
             TargetFilePath = Path.Combine(_directory, "tone-from-aac.mp3"),
             TargetBitrate = AudioBitrate.VbrV0
         });
 
-        Assert.True(result.IsSuccess, result.ErrorMessage);
-        Assert.True(result.WasReEncoded);
-        using var file = TagLib.File.Create(result.TargetFilePath!);
+        Assert.True(copied.IsSuccess, copied.ErrorMessage);
+        Assert.False(copied.WasReEncoded);
+        Assert.Equal(128, copied.OutputBitrateKbps);
+        Assert.True(fromAac.IsSuccess, fromAac.ErrorMessage);
+        Assert.True(fromAac.WasReEncoded);
+        using var file = TagLib.File.Create(fromAac.TargetFilePath!);
         Assert.Contains("Layer 3", file.Properties.Description);
     }
 }
