@@ -5,7 +5,7 @@ namespace MusicManager.Domain.ValueObjects;
 /// <summary>
 /// Unveränderliche Metadaten eines Musiktracks, entsprechend einer Zeile der Tabelle
 /// Tracks. Alle Felder sind optional; die Tabelle lässt NULL-Werte ausdrücklich zu.
-/// Das Stummfeld Artworks wird bewusst NICHT hier abgebildet, sondern separat als
+/// Das Feld Artworks wird bewusst NICHT hier abgebildet, sondern separat als
 /// ArtworkData im Entity Track geführt, um die Metadaten frei von Rohdaten zu halten.
 /// </summary>
 /// <param name="Title">Titel des Tracks. (Tabelle: Title)</param>
@@ -149,4 +149,4 @@ public sealed partial record TrackMetadata
     /// </summary>
     [GeneratedRegex(@"^[A-Za-z]{2}[A-Za-z0-9]{3}\d{7}$")]
     private static partial Regex IsrcPattern();
-};
+}
