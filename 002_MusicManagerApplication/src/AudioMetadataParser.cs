@@ -7,7 +7,7 @@ public partial class AudioMetadataParser
     /// "Lyrics" is stripped from a title's ending, not its start.
     /// </summary>
     [GeneratedRegex(@"(?:\s*[-–—|/]+\s*|\s+)(?:Official\s+(?:Music\s+)?(?:Video|Audio)|(?:Official\s+)?Lyrics?\s+Video|Lyrics?|Audio|Visualizer|HD|Full\s+HD|HQ|4K(?:\s*60FPS)?|VEVO|Clip\s+Officiel|Video\s+Clip|(?:Album|Single|Original)\s+Version)\s*$", RegexOptions.IgnoreCase, "fr-FR")]
-    private static partial Regex TitleSuffixRegex2();
+    private static partial Regex TitleSuffixRegex();
 
     /// <summary>
     /// The lookarounds leave "AC/DC" unsplit, yet "a/b" splits; word separators like "and" or "x"
