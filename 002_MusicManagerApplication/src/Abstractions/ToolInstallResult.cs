@@ -47,4 +47,5 @@ public sealed record ToolInstallResult
             ErrorMessage = errorMessage,
             IsCertificateError = isCertificateError
         };
-    }}
+    }
+}

@@ -35,4 +35,5 @@ public sealed record WriteTagsResult
         // The message is stored as given; nothing here rejects a null or empty string, so a
         // failure can carry no text.
         return new WriteTagsResult { IsSuccess = false, ErrorMessage = errorMessage };
-    }}
+    }
+}

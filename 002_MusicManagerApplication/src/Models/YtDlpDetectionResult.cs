@@ -59,4 +59,5 @@ public sealed record YtDlpDetectionResult
             IsAvailable = false,
             ErrorDetails = errorDetails
         };
-    }}
+    }
+}
