@@ -70,10 +70,7 @@ public sealed class LoadTrackService : ILoadTrackService
             var track = new Track(
                 id: Guid.NewGuid(),
                 filePath: filePath,
-                metadata: result.Metadata ?? new TrackMetadata(
-                    artist: null, title: null, album: null, isrc: null, genre: null,
-                    trackNumber: null, year: null, discNumber: null,
-                    isCompilation: false, composer: null),
+                metadata: result.Metadata ?? new TrackMetadata(),
                 embeddedArtwork: result.EmbeddedArtwork,
                 duration: result.Duration,
                 status: ProcessingStatus.Processed);

@@ -326,8 +326,7 @@ public sealed class TrackProcessingPipeline : ITrackProcessingPipeline
                         // Only the top artwork candidate is downloaded. If the download throws,
                         // the catch below records a warning and the track proceeds without
                         // artwork.
-                        var downloadedArt = await _artworkDownloadService.DownloadArtworkAsync(bestArtworkCandidate.Url, bestArtworkCandidate.Type, cancellationToken).ConfigureAwait(false);
-                        selectedArtworkData = downloadedArt;
+                        selectedArtworkData = await _artworkDownloadService.DownloadArtworkAsync(bestArtworkCandidate.Url, bestArtworkCandidate.Type, cancellationToken).ConfigureAwait(false);
                     }
                 }
                 catch (OperationCanceledException)
