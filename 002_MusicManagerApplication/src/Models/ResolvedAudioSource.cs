@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using MusicManager.Application.Models;
 
 namespace MusicManager.Application.Models;
 

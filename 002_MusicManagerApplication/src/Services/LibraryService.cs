@@ -7,6 +7,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 using MusicManager.Application.Abstractions;
 using MusicManager.Application.Models;
 using MusicManager.Domain.Entities;
+using MusicManager.Domain.Enums;
+using MusicManager.Domain.ValueObjects;
 
 namespace MusicManager.Application.Services;
 
@@ -31,7 +33,7 @@ public sealed class LibraryService : ILibraryService
         IAudioTagReader? audioTagReader = null,
         ILogger<LibraryService>? logger = null)
     {
-        _trackRepository = trackRepository ?? throw new System.ArgumentNullException(nameof(trackRepository));
+        _trackRepository = trackRepository ?? throw new ArgumentNullException(nameof(trackRepository));
         _audioTagReader = audioTagReader;
         _logger = logger ?? NullLogger<LibraryService>.Instance;
     }
@@ -45,12 +47,12 @@ public sealed class LibraryService : ILibraryService
     /// <inheritdoc />
     public async Task<IReadOnlyList<Track>> SearchTracksAsync(TrackSearchFilter filter, CancellationToken cancellationToken = default)
     {
-        System.ArgumentNullException.ThrowIfNull(filter);
+        ArgumentNullException.ThrowIfNull(filter);
         return await _trackRepository.SearchAsync(filter, cancellationToken);
     }
 
     /// <inheritdoc />
-    public async Task<Track?> GetTrackByIdAsync(System.Guid id, CancellationToken cancellationToken = default)
+    public async Task<Track?> GetTrackByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
         return await _trackRepository.GetByIdAsync(id, cancellationToken);
     }
@@ -69,7 +71,7 @@ public sealed class LibraryService : ILibraryService
     /// <inheritdoc />
     public async Task<LibraryOperationResult> AddOrUpdateTrackAsync(Track track, CancellationToken cancellationToken = default)
     {
-        System.ArgumentNullException.ThrowIfNull(track);
+        ArgumentNullException.ThrowIfNull(track);
 
         try
         {
@@ -89,11 +91,11 @@ public sealed class LibraryService : ILibraryService
                         track.Duration,
                         track.Status,
                         existing.DateAdded,
-                        System.DateTimeOffset.UtcNow,
+                        DateTimeOffset.UtcNow,
                         track.ProviderIdentifiers)
                     : track;
 
-                trackToUpdate.DateModified = System.DateTimeOffset.UtcNow;
+                trackToUpdate.DateModified = DateTimeOffset.UtcNow;
 
                 await _trackRepository.UpdateAsync(trackToUpdate, cancellationToken);
                 _logger.LogInformation(
@@ -112,11 +114,11 @@ public sealed class LibraryService : ILibraryService
 
             return LibraryOperationResult.Success();
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             throw;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _logger.LogError(
                 ex,
@@ -128,7 +130,7 @@ public sealed class LibraryService : ILibraryService
     }
 
     /// <inheritdoc />
-    public async Task<LibraryOperationResult> RemoveTrackAsync(System.Guid id, CancellationToken cancellationToken = default)
+    public async Task<LibraryOperationResult> RemoveTrackAsync(Guid id, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -144,11 +146,11 @@ public sealed class LibraryService : ILibraryService
             _logger.LogInformation("Track with ID '{TrackId}' removed from library.", id);
             return LibraryOperationResult.Success();
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             throw;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _logger.LogError(ex, "Error while removing track with ID '{TrackId}'.", id);
             return LibraryOperationResult.Failure(ex.Message);
@@ -156,7 +158,7 @@ public sealed class LibraryService : ILibraryService
     }
 
     /// <inheritdoc />
-    public async Task<LibraryOperationResult> RescanTrackAsync(System.Guid id, CancellationToken cancellationToken = default)
+    public async Task<LibraryOperationResult> RescanTrackAsync(Guid id, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -168,7 +170,7 @@ public sealed class LibraryService : ILibraryService
                 return LibraryOperationResult.Failure($"Track with ID '{id}' was not found.");
             }
 
-            if (!System.IO.File.Exists(track.FilePath))
+            if (!File.Exists(track.FilePath))
             {
                 _logger.LogWarning("File '{FilePath}' for track '{TrackId}' does not exist.", track.FilePath, id);
                 return LibraryOperationResult.Failure($"File '{track.FilePath}' does not exist.");
@@ -191,21 +193,21 @@ public sealed class LibraryService : ILibraryService
                 return LibraryOperationResult.Failure(readResult.ErrorMessage ?? "Failed to read audio tags.");
             }
 
-            track.Metadata = readResult.Metadata ?? new Domain.ValueObjects.TrackMetadata();
+            track.Metadata = readResult.Metadata ?? new TrackMetadata();
             track.EmbeddedArtwork = readResult.EmbeddedArtwork;
             track.Duration = readResult.Duration;
-            track.Status = Domain.Enums.ProcessingStatus.Processed;
-            track.DateModified = System.DateTimeOffset.UtcNow;
+            track.Status = ProcessingStatus.Processed;
+            track.DateModified = DateTimeOffset.UtcNow;
 
             await _trackRepository.UpdateAsync(track, cancellationToken);
             _logger.LogInformation("Track '{FilePath}' (Id: {TrackId}) rescanned successfully.", track.FilePath, track.Id);
             return LibraryOperationResult.Success();
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             throw;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _logger.LogError(ex, "Error while rescanning track with ID '{TrackId}'.", id);
             return LibraryOperationResult.Failure(ex.Message);

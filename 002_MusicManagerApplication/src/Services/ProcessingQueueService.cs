@@ -133,7 +133,7 @@ public sealed class ProcessingQueueService : IProcessingQueueService, IAsyncDisp
 
         var effectiveOptions = options ?? new QueueOptions
         {
-            TargetOutputDirectory = System.IO.Path.Combine(
+            TargetOutputDirectory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.MyMusic),
                 "MusicManager")
         };

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using MusicManager.Application.Abstractions;
 using MusicManager.Application.Models;
+using MusicManager.Domain.ValueObjects;
 
 namespace MusicManager.Application.Services;
 
@@ -26,14 +27,14 @@ public sealed class SearchArtworkService : ISearchArtworkService
         IEnumerable<IArtworkProvider> providers,
         ILogger<SearchArtworkService>? logger = null)
     {
-        _providers = providers ?? throw new System.ArgumentNullException(nameof(providers));
+        _providers = providers ?? throw new ArgumentNullException(nameof(providers));
         _logger = logger ?? NullLogger<SearchArtworkService>.Instance;
     }
 
     /// <inheritdoc />
     public async Task<ArtworkSearchResult> SearchAsync(ArtworkSearchRequest request, CancellationToken cancellationToken = default)
     {
-        System.ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(request);
 
         // At least one of the three criteria is required. Otherwise no provider is queried.
         if (string.IsNullOrWhiteSpace(request.ReleaseId) &&
@@ -53,7 +54,7 @@ public sealed class SearchArtworkService : ISearchArtworkService
             return ArtworkSearchResult.Failure("Keine Artwork-Provider konfiguriert.");
         }
 
-        var allCandidates = new List<MusicManager.Domain.ValueObjects.ArtworkCandidate>();
+        var allCandidates = new List<ArtworkCandidate>();
         var warnings = new List<string>();
         var failedProvidersCount = 0;
 
@@ -79,12 +80,12 @@ public sealed class SearchArtworkService : ISearchArtworkService
                     _logger.LogDebug("Artwork-Provider '{ProviderName}' lieferte {Count} Kandidaten.", provider.Name, providerCandidates.Count);
                 }
             }
-            catch (System.OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 _logger.LogInformation("Artworksuche wurde abgebrochen.");
                 throw;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 failedProvidersCount++;
                 var warning = $"Fehler beim Abfragen von Artwork-Provider '{provider.Name}': {ex.Message}";
