@@ -66,11 +66,11 @@ public sealed class TagLibAudioTagReader : IAudioTagReader
 
             // TagLib uses 0 to mean "not set" for these numeric fields. Here 0 becomes null, and
             // the writer turns null back into 0.
-            uint? year = tag.Year > 0 ? (uint?)tag.Year : null;
-            uint? trackNumber = tag.Track > 0 ? (uint?)tag.Track : null;
-            uint? discNumber = tag.Disc > 0 ? (uint?)tag.Disc : null;
-            uint? totalTracks = tag.TrackCount > 0 ? (uint?)tag.TrackCount : null;
-            uint? totalDiscs = tag.DiscCount > 0 ? (uint?)tag.DiscCount : null;
+            uint? year = tag.Year > 0 ? tag.Year : null;
+            uint? trackNumber = tag.Track > 0 ? tag.Track : null;
+            uint? discNumber = tag.Disc > 0 ? tag.Disc : null;
+            uint? totalTracks = tag.TrackCount > 0 ? tag.TrackCount : null;
+            uint? totalDiscs = tag.DiscCount > 0 ? tag.DiscCount : null;
             var comment = string.IsNullOrWhiteSpace(tag.Comment) ? null : tag.Comment;
 
             string? explicitIsrc = null;

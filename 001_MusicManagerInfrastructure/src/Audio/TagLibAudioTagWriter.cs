@@ -103,11 +103,11 @@ public sealed class TagLibAudioTagWriter : IAudioTagWriter
                 file.Tag.Genres = string.IsNullOrWhiteSpace(metadata.Genre) ? Array.Empty<string>() : new[] { metadata.Genre };
                 // Null numbers are written as 0, which TagLib treats as unset. This matches the
                 // reader mapping 0 back to null.
-                file.Tag.Year = (uint)(metadata.Year ?? 0);
-                file.Tag.Track = (uint)(metadata.TrackNumber ?? 0);
-                file.Tag.TrackCount = (uint)(metadata.TotalTracks ?? 0);
-                file.Tag.Disc = (uint)(metadata.DiscNumber ?? 0);
-                file.Tag.DiscCount = (uint)(metadata.TotalDiscs ?? 0);
+                file.Tag.Year = metadata.Year ?? 0;
+                file.Tag.Track = metadata.TrackNumber ?? 0;
+                file.Tag.TrackCount = metadata.TotalTracks ?? 0;
+                file.Tag.Disc = metadata.DiscNumber ?? 0;
+                file.Tag.DiscCount = metadata.TotalDiscs ?? 0;
                 file.Tag.Comment = metadata.Comment;
 
                 // Passing true creates an ID3v2 tag if the file format supports one. For formats
