@@ -35,7 +35,7 @@ public sealed class HttpArtworkDownloadService : IArtworkDownloadService
 
     /// <summary>
     /// Lädt die Artwork-Datei von der angegebenen URL herunter, speichert sie
-    /// in <see cref="ArtworkData.Bytes"/> und gibt eine <see cref="ArtworkData"/>-Instanz zurück.
+    /// in <see cref="ArtworkData.Data"/> und gibt eine <see cref="ArtworkData"/>-Instanz zurück.
     /// </summary>
     /// <param name="imageUrl">Absolute URL des herunterzuladenden Artworks.</param>
     /// <param name="description">Optionale Beschreibung des Artworks.</param>

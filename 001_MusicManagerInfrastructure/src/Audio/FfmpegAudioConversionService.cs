@@ -110,13 +110,13 @@ public sealed class FfmpegAudioConversionService : IAudioConversionService
             sourceDuration = sourceMediaFile.Properties?.Duration;
             sourceBitrate = sourceMediaFile.Properties?.AudioBitrate;
 
-            var isMp3 = string.Equals(Path.GetExtension(request.SourceFilePath), ".mp3", StringComparison.OrdinalIgnoreCase);
+            var hasMp3Extension = string.Equals(Path.GetExtension(request.SourceFilePath), ".mp3", StringComparison.OrdinalIgnoreCase);
             // A file counts as MP3 by extension or by TagLib's codec description, so an MP3 with
             // another extension can still be copied; other MPEG audio (AAC, Layer 2) is re-encoded.
-            var isMpeg = sourceMediaFile.Properties?.Description?.Contains("Layer 3", StringComparison.OrdinalIgnoreCase) == true ||
+            var isMp3Codec = sourceMediaFile.Properties?.Description?.Contains("Layer 3", StringComparison.OrdinalIgnoreCase) == true ||
                          sourceMediaFile.Properties?.Description?.Contains("MP3", StringComparison.OrdinalIgnoreCase) == true;
 
-            if (request.AvoidUnnecessaryReEncoding && (isMp3 || isMpeg))
+            if (request.AvoidUnnecessaryReEncoding && (hasMp3Extension || isMp3Codec))
             {
                 // Only do copy optimization if the source bitrate quality satisfies or is higher than target.
                 if (request.TargetBitrate == AudioBitrate.VbrV0 || (sourceBitrate != null && sourceBitrate.Value >= (int)request.TargetBitrate))

@@ -107,16 +107,16 @@ public sealed class JsRuntimeDetector : IJsRuntimeDetector
         if (!string.IsNullOrEmpty(localAppData))
         {
             var ytDlpRuntimes = Path.Combine(localAppData, "MusicManager", "yt-dlp");
-            AddIfDirExists(candidates, ytDlpRuntimes);
+            AddCandidatesInDirectory(candidates, ytDlpRuntimes);
 
             var jsRuntimes = Path.Combine(localAppData, "MusicManager", "js-runtime");
-            AddIfDirExists(candidates, jsRuntimes);
+            AddCandidatesInDirectory(candidates, jsRuntimes);
         }
 
         if (!string.IsNullOrEmpty(baseDir))
         {
-            AddIfDirExists(candidates, baseDir);
-            AddIfDirExists(candidates, Path.Combine(baseDir, "tools"));
+            AddCandidatesInDirectory(candidates, baseDir);
+            AddCandidatesInDirectory(candidates, Path.Combine(baseDir, "tools"));
         }
 
         // 2. Globale Node.js Installationspfade
@@ -201,7 +201,7 @@ public sealed class JsRuntimeDetector : IJsRuntimeDetector
     /// This adds the five known executable names under the given folder without checking whether
     /// the folder exists. DetectJsRuntimeAsync filters with File.Exists later.
     /// </summary>
-    private static void AddIfDirExists(List<(string Type, string Path)> list, string dir)
+    private static void AddCandidatesInDirectory(List<(string Type, string Path)> list, string dir)
     {
         list.Add(("Node.js", Path.Combine(dir, "node.exe")));
         list.Add(("Deno", Path.Combine(dir, "deno.exe")));
