@@ -303,7 +303,6 @@ public sealed class ExternalToolService : IExternalToolService
 
             // Try the official x86_64 build first, then fall back to the x86 build if the primary
             // download fails or the downloaded build does not run here.
-            string? downloadUrl = null;
             Exception? lastDownloadError = null;
 
             foreach (string candidate in new[] { QuickJsDownloadUrl, QuickJsFallbackDownloadUrl })
@@ -344,7 +343,6 @@ public sealed class ExternalToolService : IExternalToolService
                         }
                     }
 
-                    downloadUrl = candidate;
                     progress?.Report(95);
 
                     if (File.Exists(targetFile))

@@ -390,8 +390,7 @@ public sealed partial class WebMediaSourceProvider : ISourceProvider
             CleanupTempFiles(tempPrefix);
             string stderr = stderrBuilder.ToString().Trim();
             _logger?.LogError("yt-dlp download failed with code {Code}: {Error}", process.ExitCode, stderr);
-            string userFriendlyMessage = BuildFailureMessage(process.ExitCode, stderr);
-            return SourceResolutionResult.Failure(userFriendlyMessage);
+            return SourceResolutionResult.Failure(BuildFailureMessage(process.ExitCode, stderr));
         }
 
         // Find the written file

@@ -20,7 +20,7 @@ public static class TrackMapper
 
         // Only the artwork's presence and MIME type are stored; the image itself is not persisted
         // by this mapping.
-        TrackEntity entity = new()
+        return new TrackEntity
         {
             Id = domain.Id,
             FilePath = domain.FilePath,
@@ -44,8 +44,6 @@ public static class TrackMapper
                 ? JsonSerializer.Serialize(domain.ProviderIdentifiers)
                 : null
         };
-
-        return entity;
     }
 
     /// <summary>
