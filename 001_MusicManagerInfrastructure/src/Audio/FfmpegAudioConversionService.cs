@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Globalization;
+using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using MusicManager.Application.Abstractions;
@@ -161,7 +163,7 @@ public sealed class FfmpegAudioConversionService : IAudioConversionService
         }
         startInfo.ArgumentList.Add(targetFilePath);
 
-        var stderrBuilder = new System.Text.StringBuilder();
+        var stderrBuilder = new StringBuilder();
         // Zero means unknown; the stderr handler then fills it from FFmpeg's "Duration:" line.
         TimeSpan totalDuration = sourceDuration ?? TimeSpan.Zero;
 
@@ -193,7 +195,7 @@ public sealed class FfmpegAudioConversionService : IAudioConversionService
                     int.TryParse(durationMatch.Groups[3].Value, out var s))
                 {
                     var msPart = 0.0;
-                    if (double.TryParse(durationMatch.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture, out var parsedMs))
+                    if (double.TryParse(durationMatch.Groups[4].Value, CultureInfo.InvariantCulture, out var parsedMs))
                     {
                         // Example: fraction "45" parses to 45 and divides by 10^2, giving 0.45
                         // seconds.
@@ -212,7 +214,7 @@ public sealed class FfmpegAudioConversionService : IAudioConversionService
                 int.TryParse(timeMatch.Groups[3].Value, out var ts))
             {
                 var tMs = 0.0;
-                if (double.TryParse(timeMatch.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture, out var parsedTMs))
+                if (double.TryParse(timeMatch.Groups[4].Value, CultureInfo.InvariantCulture, out var parsedTMs))
                 {
                     tMs = parsedTMs / Math.Pow(10, timeMatch.Groups[4].Value.Length);
                 }
@@ -229,14 +231,14 @@ public sealed class FfmpegAudioConversionService : IAudioConversionService
 
                 double? speed = null;
                 var speedMatch = SpeedRegex.Match(e.Data);
-                if (speedMatch.Success && double.TryParse(speedMatch.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture, out var s))
+                if (speedMatch.Success && double.TryParse(speedMatch.Groups[1].Value, CultureInfo.InvariantCulture, out var s))
                 {
                     speed = s;
                 }
 
                 int? bitrate = null;
                 var bitrateMatch = BitrateRegex.Match(e.Data);
-                if (bitrateMatch.Success && double.TryParse(bitrateMatch.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture, out var b))
+                if (bitrateMatch.Success && double.TryParse(bitrateMatch.Groups[1].Value, CultureInfo.InvariantCulture, out var b))
                 {
                     bitrate = (int)Math.Round(b);
                 }
