@@ -18,8 +18,7 @@ namespace MusicManager.Desktop.ViewModels;
 
 /// <summary>
 /// ViewModel responsible for the library view, providing track listing,
-/// search and navigation into the Library Editor.
-/// Drives the first end-to-end Desktop flow: Library → Editor (existing track metadata).
+/// search and navigation into the track editor.
 /// </summary>
 public sealed partial class LibraryViewModel : ObservableObject
 {
@@ -34,18 +33,18 @@ public sealed partial class LibraryViewModel : ObservableObject
         IMessageDialogService messageDialogService,
         ILogger<LibraryViewModel>? logger = null)
     {
-        _libraryService = libraryService ?? throw new System.ArgumentNullException(nameof(libraryService));
-        _loadTrackService = loadTrackService ?? throw new System.ArgumentNullException(nameof(loadTrackService));
-        _messageDialogService = messageDialogService ?? throw new System.ArgumentNullException(nameof(messageDialogService));
+        _libraryService = libraryService ?? throw new ArgumentNullException(nameof(libraryService));
+        _loadTrackService = loadTrackService ?? throw new ArgumentNullException(nameof(loadTrackService));
+        _messageDialogService = messageDialogService ?? throw new ArgumentNullException(nameof(messageDialogService));
         _logger = logger;
         _tracks = new ObservableCollection<LibraryTrackItemViewModel>();
     }
 
     /// <summary>
     /// Gets or sets an action invoked when the user requests editing of a track.
-    /// Set by MainWindow to navigate to the Editor.
+    /// Set by MainViewModel to navigate to the track editor.
     /// </summary>
-    public System.Action<Track>? OpenInEditorRequested { get; set; }
+    public Action<Track>? OpenInEditorRequested { get; set; }
 
     [ObservableProperty]
     private ObservableCollection<LibraryTrackItemViewModel> _tracks;
@@ -353,7 +352,7 @@ public sealed partial class LibraryViewModel : ObservableObject
     bool CanEditSelectedTrack() => SelectedTrack is not null && !IsBusy;
 
     /// <summary>
-    /// Re-reads the selected track from disk and navigates to the Library Editor with
+    /// Re-reads the selected track from disk and navigates to the track editor with
     /// complete metadata (including embedded artwork). Falls back to cached library
     /// metadata (without artwork) if the re-read fails.
     /// </summary>

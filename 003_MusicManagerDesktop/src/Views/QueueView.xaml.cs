@@ -3,7 +3,7 @@ namespace MusicManager.Desktop.Views;
 public partial class QueueView : System.Windows.Controls.UserControl
 {
     /// <summary>
-    /// The XAML declares only a URL text box; everything else comes from bindings.
+    /// Code-behind holds no logic; behaviour comes from the bound view model.
     /// </summary>
     public QueueView()
     {
