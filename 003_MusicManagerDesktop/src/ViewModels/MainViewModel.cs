@@ -2,6 +2,7 @@ using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MusicManager.Application.Abstractions;
+using MusicManager.Domain.Entities;
 using MusicManager.Desktop.Services;
 
 namespace MusicManager.Desktop.ViewModels;
@@ -133,7 +134,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    private void OnOpenTrackInEditorRequested(MusicManager.Domain.Entities.Track track)
+    private void OnOpenTrackInEditorRequested(Track track)
     {
         // The editor is filled before switching views, so the editor is never shown with the
         // previous track.

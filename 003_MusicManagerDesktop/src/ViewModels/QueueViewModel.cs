@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using MusicManager.Application.Abstractions;
 using MusicManager.Application.Models;
 using MusicManager.Desktop.Services;
+using MusicManager.Domain.Entities;
 using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -87,7 +88,7 @@ namespace MusicManager.Desktop.ViewModels
         /// <summary>
         /// Invoked with the loaded track when a queue item's file should be opened in the editor.
         /// </summary>
-        public Action<Domain.Entities.Track>? OpenInEditorRequested { get; set; }
+        public Action<Track>? OpenInEditorRequested { get; set; }
 
         public QueueViewModel(
             IProcessingQueueService queueService,

@@ -16,7 +16,7 @@ public partial class LibraryView : System.Windows.Controls.UserControl
     /// Double-click reuses the command and checks CanExecute first, so it follows the same
     /// enablement rule as the edit button.
     /// </summary>
-    private void TrackRow_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void TrackRow_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (DataContext is LibraryViewModel viewModel &&
             viewModel.EditSelectedTrackCommand.CanExecute(null))
